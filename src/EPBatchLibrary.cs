@@ -48,7 +48,7 @@ namespace FenlaTo
       private static BatchTrackManager instance = null;
       private BatchTrackManager()
       {
-         configurationPath = Environment.CurrentDirectory + "\\EPBatchFacility.xml";
+         configurationPath = Path.Combine(Environment.CurrentDirectory, "EPBatchFacility.xml");
          ConfigurationManager c = ConfigurationManager.Instance;
          c.Initialize(configurationPath);
       }
