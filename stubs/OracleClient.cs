@@ -44,7 +44,7 @@ namespace System.Data.OracleClient
       private MySqlCommand command;
 
       //--------------------------------------------------------------------------------
-      public OracleCommand(MySqlCommand command)
+      internal OracleCommand(MySqlCommand command)
       {
          this.command = command;
       }
