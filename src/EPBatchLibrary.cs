@@ -185,10 +185,11 @@ namespace FenlaTo
          {
             XmlReader reader = null;
             XmlWriter writer = null;
+            FileStream fs = null;
             try
             {
                // open file 
-               FileStream fs = new FileStream(ConfigurationPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+               fs = new FileStream(ConfigurationPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
                // create XML reader
                reader = XmlReader.Create(fs);
@@ -242,6 +243,10 @@ namespace FenlaTo
                {
                   writer.Close();
                }
+               if (fs != null)
+               {
+                  fs.Close();
+               }
             }
          }
       }
@@ -276,7 +281,7 @@ namespace FenlaTo
       {
          // try to get password from EKBCS, failing that get it from configuration file
          string password = GetPasswordFromEKBCS(key);
-         if (password == string.Empty)
+         if (password == string.Empty && Configuration["EPBatchFacility"]?["Credentials"] != null)
          {
             XmlElement credentials = Configuration["EPBatchFacility"]["Credentials"];
             foreach (XmlElement child in credentials.ChildNodes)
