@@ -49,8 +49,7 @@ namespace FenlaTo
       private BatchTrackManager()
       {
          configurationPath = Path.Combine(Environment.CurrentDirectory, "EPBatchFacility.xml");
-         ConfigurationManager c = ConfigurationManager.Instance;
-         c.Initialize(configurationPath);
+         ConfigurationManager.Instance.Initialize(configurationPath);
       }
       public static BatchTrackManager Instance 
       {
@@ -207,7 +206,6 @@ namespace FenlaTo
                settings.NewLineHandling = NewLineHandling.Replace;
                writer = XmlWriter.Create(sb, settings);
                Configuration.Save(writer);
-               string s = sb.ToString();
 
                // close resources
                reader.Close();
