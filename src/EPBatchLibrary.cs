@@ -339,12 +339,12 @@ namespace FenlaTo
             byte[] BytesToDecrypt = System.Convert.FromBase64String(value);
             PasswordDeriveBytes pdb = new PasswordDeriveBytes(Key, IV);
             
-            Aes Aes = Aes.Create();
+            Aes aes = Aes.Create();
 
-            Aes.Key = pdb.GetBytes(32);
-            Aes.IV = pdb.GetBytes(16);
+            aes.Key = pdb.GetBytes(32);
+            aes.IV = pdb.GetBytes(16);
 
-            cs = new CryptoStream(ms, Aes.CreateDecryptor(), CryptoStreamMode.Write);
+            cs = new CryptoStream(ms, aes.CreateDecryptor(), CryptoStreamMode.Write);
             cs.Write(BytesToDecrypt, 0, BytesToDecrypt.Length);
             cs.Close();
 
@@ -382,12 +382,12 @@ namespace FenlaTo
          {
             PasswordDeriveBytes pdb = new PasswordDeriveBytes(Key, IV);
 
-            Aes Aes = Aes.Create();
+            Aes aes = Aes.Create();
 
-            Aes.Key = pdb.GetBytes(32);
-            Aes.IV = pdb.GetBytes(16);
+            aes.Key = pdb.GetBytes(32);
+            aes.IV = pdb.GetBytes(16);
 
-            cs = new CryptoStream(ms, Aes.CreateEncryptor(), CryptoStreamMode.Write);
+            cs = new CryptoStream(ms, aes.CreateEncryptor(), CryptoStreamMode.Write);
             byte[] BytesToEncrypt = System.Text.Encoding.Unicode.GetBytes(value);
             cs.Write(BytesToEncrypt, 0, BytesToEncrypt.Length);
             cs.Close();
