@@ -144,7 +144,7 @@ namespace FenlaTo
       private string ConfigurationPath { get; set; }
 
       private string Key = "<encryption-key-placeholder>";
-      private byte[] IV = new byte[13] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08,
+      private byte[] Salt = new byte[13] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08,
 											 0x09, 0x0A, 0x0B, 0x0C, 0x0D};
 
       private XmlDocument Configuration = new XmlDocument();
@@ -337,7 +337,7 @@ namespace FenlaTo
          try
          {
             byte[] BytesToDecrypt = System.Convert.FromBase64String(value);
-            PasswordDeriveBytes pdb = new PasswordDeriveBytes(Key, IV);
+            PasswordDeriveBytes pdb = new PasswordDeriveBytes(Key, Salt);
             
             Aes aes = Aes.Create();
 
@@ -380,7 +380,7 @@ namespace FenlaTo
          CryptoStream cs = null;
          try
          {
-            PasswordDeriveBytes pdb = new PasswordDeriveBytes(Key, IV);
+            PasswordDeriveBytes pdb = new PasswordDeriveBytes(Key, Salt);
 
             Aes aes = Aes.Create();
 
