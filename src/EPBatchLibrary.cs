@@ -75,7 +75,7 @@ namespace FenlaTo
 
          // open connection
          string connectString = string.Format("Data Source={0};User ID={1};Password={2}", dataSource, login, password);
-         System.Data.OracleClient.OracleConnection dbConnection = new OracleConnection(connectString);
+         OracleConnection dbConnection = new OracleConnection(connectString);
          try
          {
             dbConnection.Open();
@@ -86,7 +86,7 @@ namespace FenlaTo
          }
          catch (Exception x)
          {
-            System.Console.WriteLine(x.Message);
+            Console.WriteLine(x.Message);
          }
          finally
          {
@@ -303,7 +303,7 @@ namespace FenlaTo
          string password = string.Empty;
 
          // get password from EKM_ db or FDN
-         JDA.EnterprisePlanning.Helpers.EKBCS.EKBCSHelper BCSTools = new JDA.EnterprisePlanning.Helpers.EKBCS.EKBCSHelper("localhost");
+         EKBCSHelper BCSTools = new EKBCSHelper("localhost");
          if (BCSTools != null)
          {
             // first attempt to find cube with given key
@@ -336,7 +336,7 @@ namespace FenlaTo
          CryptoStream cs = null;
          try
          {
-            byte[] BytesToDecrypt = System.Convert.FromBase64String(value);
+            byte[] BytesToDecrypt = Convert.FromBase64String(value);
             PasswordDeriveBytes pdb = new PasswordDeriveBytes(Key, Salt);
             
             Aes aes = Aes.Create();
@@ -350,7 +350,7 @@ namespace FenlaTo
 
             byte[] decryptedBytes = ms.ToArray();
 
-            passwordString = System.Text.Encoding.Unicode.GetString(decryptedBytes);
+            passwordString = Encoding.Unicode.GetString(decryptedBytes);
          }
          catch (Exception x)
          {
@@ -388,12 +388,12 @@ namespace FenlaTo
             aes.IV = pdb.GetBytes(16);
 
             cs = new CryptoStream(ms, aes.CreateEncryptor(), CryptoStreamMode.Write);
-            byte[] BytesToEncrypt = System.Text.Encoding.Unicode.GetBytes(value);
+            byte[] BytesToEncrypt = Encoding.Unicode.GetBytes(value);
             cs.Write(BytesToEncrypt, 0, BytesToEncrypt.Length);
             cs.Close();
 
             byte[] encryptedBytes = ms.ToArray();
-            encryptString = System.Convert.ToBase64String(encryptedBytes);
+            encryptString = Convert.ToBase64String(encryptedBytes);
          }
          catch (Exception x)
          {
